@@ -72,7 +72,7 @@ namespace Szpieg_2
                 DateTime d2 = F.DO;
                 Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + "<'" + F.DO.AddDays(1).ToShortDateString() + "'";
                 if (F.Pracownik != "")
-                    Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UserName" + " LIKE @Pracownik";
+                    Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UserName" + " LIKE @Pracownik ";
                 if (F.TransType != "")
                     Where = Where + "AND " + "sz2_" + Tabela.TableName + "_Typ" + " IN (" + F.TransType + ")";
                 if (Tabela.TableName == "dok__Dokumnet")
@@ -117,6 +117,7 @@ namespace Szpieg_2
             for (int i = 0; i < dt.Rows.Count; i++) // szukaj wszystkich unikalnych wystąpień w tabeli zmian
             {
                 Text = "";
+                Naglowek = "Usunięty element";
                 try
                 {
                     rec = Int32.Parse(dt.Rows[i][0].ToString());
@@ -217,7 +218,7 @@ namespace Szpieg_2
                 DateTime d2 = F.DO;
                 Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToShortDateString() + "'";
                 if (F.Pracownik != "")
-                    Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik";
+                    Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik ";
                 if (F.TransType != "")
                     Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_Typ" + " IN (" + F.TransType + ")";
                 if (TabelaDok.TableName == "dok__Dokument")
@@ -457,7 +458,7 @@ namespace Szpieg_2
                 DateTime d2 = F.DO;
                 Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToShortDateString() + "'";
                 if (F.Pracownik != "")
-                    Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik";
+                    Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik ";
                 if (F.TransType != "")
                     Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_Typ" + " IN (" + F.TransType + ")";
                 s = true;
@@ -484,7 +485,7 @@ namespace Szpieg_2
                     DateTime d2 = F.DO;
                     Where += " AND " + "sz2_" + ct.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + ct.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToShortDateString() + "'";
                     if (F.Pracownik != "")
-                        Where += " AND " + "sz2_" + ct.TableName + "_UserName" + " LIKE @Pracownik";
+                        Where += " AND " + "sz2_" + ct.TableName + "_UserName" + " LIKE @Pracownik ";
                     if (F.TransType != "")
                         Where += " AND " + "sz2_" + ct.TableName + "_Typ" + " IN (" + F.TransType + ")";
                 }
