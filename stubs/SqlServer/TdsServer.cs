@@ -378,7 +378,6 @@ namespace SqlServer
                     case 'i': w.Write((byte)0x26); w.Write((byte)4); break;
                     case 'b': w.Write((byte)0x68); w.Write((byte)1); break;
                     case 'd': w.Write((byte)0x6F); w.Write((byte)8); break;
-                    case 'f': w.Write((byte)0x6D); w.Write((byte)8); break;
                     default: w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(Collation); break;
                 }
                 w.Write((byte)r.Columns[c].Length);
@@ -407,7 +406,6 @@ namespace SqlServer
                     {
                         case 'i': w.Write((byte)4); w.Write(Convert.ToInt32(v)); break;
                         case 'b': w.Write((byte)1); w.Write((byte)(Convert.ToBoolean(v) ? 1 : 0)); break;
-                        case 'f': w.Write((byte)8); w.Write(Convert.ToDouble(v)); break;
                         case 'd':
                             DateTime d = (DateTime)v;
                             w.Write((byte)8);
@@ -430,7 +428,6 @@ namespace SqlServer
             if (t == typeof(bool)) return 'b';
             if (t == typeof(DateTime)) return 'd';
             if (t == typeof(int) || t == typeof(long) || t == typeof(short) || t == typeof(byte)) return 'i';
-            if (t == typeof(double) || t == typeof(float) || t == typeof(decimal)) return 'f';
             return 's';
         }
 
