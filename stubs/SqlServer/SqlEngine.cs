@@ -196,44 +196,31 @@ namespace SqlServer
                 object value = p.Value is DateTime ? ((DateTime)p.Value).ToString(DateFormat, CultureInfo.InvariantCulture) : p.Value;
                 cmd.Parameters.AddWithValue(p.Key, value);
             }
-            try
+            using (SqliteDataReader reader = cmd.ExecuteReader())
             {
-                using (SqliteDataReader reader = cmd.ExecuteReader())
+                Result result = new Result();
+                if (reader.FieldCount == 0)
                 {
-                    Result result = new Result();
-                    if (reader.FieldCount == 0)
+                    if (Regex.IsMatch(sql, @"^\s*(INSERT|UPDATE|DELETE)\b", Options))
                     {
-                        if (Regex.IsMatch(sql, @"^\s*(INSERT|UPDATE|DELETE)\b", Options))
-                        {
-                            result.Count = reader.RecordsAffected;
-                        }
-                        return result;
-                    }
-                    result.Columns = new string[reader.FieldCount];
-                    result.Types = new Type[reader.FieldCount];
-                    result.Rows = new List<object[]>();
-                    while (reader.Read())
-                    {
-                        object[] row = new object[reader.FieldCount];
-                        reader.GetValues(row);
-                        result.Rows.Add(row);
-                    }
-                    for (int c = 0; c < reader.FieldCount; c++)
-                    {
-                        result.Columns[c] = reader.GetName(c);
-                        object first = result.Rows.Select(r => r[c]).FirstOrDefault(v => !(v is DBNull));
-                        result.Types[c] = reader.GetDataTypeName(c) != "" ? reader.GetFieldType(c) : first == null ? typeof(string) : first.GetType();
-                    }
-                    if (Regex.IsMatch(sql, @"\bUNION\b(?!\s+ALL\b)", Options))
-                    {
-                        result.Rows = result.Rows.GroupBy(r => string.Join("\u0001", r.Select(Convert.ToString))).Select(g => g.First()).ToList();
+                        result.Count = reader.RecordsAffected;
                     }
                     return result;
                 }
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlError(50000, e.Message);
+                result.Columns = new string[reader.FieldCount];
+                result.Types = new Type[reader.FieldCount];
+                result.Rows = Rows(reader);
+                for (int c = 0; c < reader.FieldCount; c++)
+                {
+                    result.Columns[c] = reader.GetName(c);
+                    object first = result.Rows.Select(r => r[c]).FirstOrDefault(v => !(v is DBNull));
+                    result.Types[c] = reader.GetDataTypeName(c) != "" ? reader.GetFieldType(c) : first == null ? typeof(string) : first.GetType();
+                }
+                if (Regex.IsMatch(sql, @"\bUNION\b(?!\s+ALL\b)", Options))
+                {
+                    result.Rows = result.Rows.GroupBy(r => string.Join("\u0001", r.Select(Convert.ToString))).Select(g => g.First()).ToList();
+                }
+                return result;
             }
         }
 
@@ -282,18 +269,22 @@ namespace SqlServer
 
         private Result Query(string sql, params object[] values)
         {
-            SqliteCommand cmd = Command(sql, values);
-            Result result = new Result { Rows = new List<object[]>() };
-            using (SqliteDataReader reader = cmd.ExecuteReader())
+            using (SqliteDataReader reader = Command(sql, values).ExecuteReader())
             {
-                while (reader.Read())
-                {
-                    object[] row = new object[reader.FieldCount];
-                    reader.GetValues(row);
-                    result.Rows.Add(row);
-                }
+                return new Result { Rows = Rows(reader) };
             }
-            return result;
+        }
+
+        private static List<object[]> Rows(SqliteDataReader reader)
+        {
+            List<object[]> rows = new List<object[]>();
+            while (reader.Read())
+            {
+                object[] row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                rows.Add(row);
+            }
+            return rows;
         }
 
         private int Run(string sql, params object[] values)

@@ -215,24 +215,12 @@ namespace SqlServer
         private byte[] Rpc(byte[] message)
         {
             int pos = BitConverter.ToInt32(message, 0);
-            ushort nameLength = BitConverter.ToUInt16(message, pos);
-            pos += 2;
-            string procedure;
-            if (nameLength == 0xFFFF)
+            // Mono's SqlClient names sp_executesql by its procedure id 10 (name length 0xFFFF)
+            if (BitConverter.ToUInt16(message, pos) != 0xFFFF || BitConverter.ToUInt16(message, pos + 2) != 10)
             {
-                procedure = BitConverter.ToUInt16(message, pos) == 10 ? "sp_executesql" : "procedure id " + BitConverter.ToUInt16(message, pos);
-                pos += 2;
+                return Error(2812, "The SqlServer stand-in runs only sp_executesql.");
             }
-            else
-            {
-                procedure = Encoding.Unicode.GetString(message, pos, nameLength * 2);
-                pos += nameLength * 2;
-            }
-            pos += 2;
-            if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-            {
-                return Error(2812, "Could not find stored procedure '" + procedure + "'.");
-            }
+            pos += 6;
             List<object> values = new List<object>();
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             try
@@ -289,7 +277,6 @@ namespace SqlServer
                         return BitConverter.ToInt64(m, at);
                     }
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
                     {
                         ushort maxLength = BitConverter.ToUInt16(m, pos);
                         pos += 2 + Collation.Length;
