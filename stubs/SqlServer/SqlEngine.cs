@@ -8,7 +8,7 @@
 // - CREATE TRIGGER is kept in the table standin_triggers (listed in sysobjects, removed by DROP TRIGGER);
 //   its T-SQL body is not run, SQL Server's trigger engine is not rebuilt;
 // - datetime values are stored as sortable text (yyyy-MM-dd HH:mm:ss.fff); a quoted literal compared
-//   with a datetime column is read as a date in the current culture (the session's language);
+//   with a datetime column is read as yyyyMMdd or as a date in the current culture (the session's language);
 // - UNION drops rows that are equal once the column has one type, as SQL Server does.
 using System;
 using System.Collections.Generic;
@@ -259,7 +259,8 @@ namespace SqlServer
             return Regex.Replace(sql, @"\[?(\w+)\]?(\s*(?:>=|<=|<>|!=|=|<|>)\s*)'([^']*)'", lit =>
             {
                 DateTime d;
-                if (!dateColumns.Contains(lit.Groups[1].Value) || !DateTime.TryParse(lit.Groups[3].Value, CultureInfo.CurrentCulture, DateTimeStyles.None, out d))
+                if (!dateColumns.Contains(lit.Groups[1].Value) || !(DateTime.TryParseExact(lit.Groups[3].Value, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)
+                    || DateTime.TryParse(lit.Groups[3].Value, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)))
                 {
                     return lit.Value;
                 }

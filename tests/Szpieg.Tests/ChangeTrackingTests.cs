@@ -92,7 +92,9 @@ namespace Szpieg.Tests
             Assert.Contains("sz2_rb__RachBankowy_DokTyp", schema);
             Assert.Contains("sz2_rb__RachBankowy_ParentID", schema);
             Assert.Contains("'rb_Numer'", schema);
-            field.insert = field.update = field.delete = false;
+            field.insert = field.delete = false;
+            Assert.Contains("IF @Type IN ('U') AND EXISTS", field.GetSchema());
+            field.update = false;
             Assert.Equal("", field.GetSchema());
         }
     }
@@ -130,7 +132,7 @@ namespace Szpieg.Tests
                 Assert.Single(table.GetChanges(baza.ConnectionString));
                 Assert.Equal(2, table.GetChanges(baza.ConnectionString, true).Count);
 
-                first.Delete(0);
+                first.Delete(first.sz2_Tabela_Id);
                 Assert.Single(table.GetChanges(baza.ConnectionString, true));
             }
         }

@@ -34,9 +34,11 @@ namespace Szpieg.Tests
         {
             using (Baza baza = new Baza())
             {
-                CTable table = new CTable("tw__Towar", "tw_Symbol", baza.ConnectionString, Columns());
+                string oneConnection = baza.ConnectionString + ";Max Pool Size=1;Connect Timeout=3";
+                CTable table = new CTable("tw__Towar", "tw_Symbol", oneConnection, Columns());
 
                 Assert.Equal("tw_Id", table.KeyColumn);
+                Assert.Equal("tw_Id", table.GetKey(oneConnection));
                 Assert.All(table.Columns, c => Assert.Equal("tw_Id", c.FKey));
                 Assert.All(table.Columns, c => Assert.Equal("tw__Towar", c.TableName));
                 Assert.Equal("Opis", table.GetColumn("tw_Opis").FOpis);

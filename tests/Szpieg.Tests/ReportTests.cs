@@ -73,12 +73,16 @@ namespace Szpieg.Tests
                 baza.Change("dok_Pozycja", "U", 1, "ob_Ilosc", "1", "2", DateTime.Now, parentId: 1, objectName: "KAWA-01");
                 baza.Change("dok__Dokument", "D", 7, "dok_WartBrutto", "80.00", null, DateTime.Now, dokTyp: 2, objectName: "FS 7/2026");
                 baza.Change("dok__Dokument", "U", 3, "dok_WartBrutto", "1", "2", DateTime.Now, dokTyp: 11, objectName: "WZ 1/2026");
+                baza.Execute("UPDATE zzd_sz2_dok__Dokument_zmiany SET sz2_dok__Dokument_Sent = 0 WHERE sz2_dok__Dokument_DokTyp = 11");
+                FiltrView filtr = new FiltrView(baza.ConnectionString, DateTime.Today, DateTime.Today, "Anna%", 1, "'U','D'");
 
-                string filtered = new HTMLReport(faktury, new CSSStyle(), pozycje).GetReport(baza.ConnectionString, new FiltrView(baza.ConnectionString, DateTime.Today, DateTime.Today, "", 1, "'U','D'"));
+                string filtered = new HTMLReport(faktury, new CSSStyle(), pozycje).GetReport(baza.ConnectionString, filtr);
+                string filteredChilds = new HTMLReport(faktury, new CSSStyle(), new List<CTable> { pozycje }).GetReport(baza.ConnectionString, filtr);
                 string html = new HTMLReport(faktury, new CSSStyle(), pozycje).GetReport(baza.ConnectionString);
 
                 Assert.Contains("<td>KAWA-01</td><td>Ilość</td>", filtered);
                 Assert.DoesNotContain("FS 7/2026", filtered);
+                Assert.Contains("<td>KAWA-01</td><td>Ilość</td>", filteredChilds);
 
                 Assert.Contains(">FS 1/2026</p>", html);
                 Assert.Contains("<td>Wartość brutto</td><td>Aktualizacja</td><td>100.00</td><td>123.00</td>", html);
@@ -87,6 +91,7 @@ namespace Szpieg.Tests
                 Assert.Contains(">FS 7/2026</p>", html);
                 Assert.DoesNotContain("WZ 1/2026", html);
                 Assert.Empty(pozycje.GetChanges(baza.ConnectionString));
+                Assert.Equal("", new HTMLReport(faktury, new CSSStyle(), new List<CTable> { pozycje }).GetReport(baza.ConnectionString));
             }
         }
 

@@ -85,7 +85,14 @@ namespace Szpieg_2
 
                 System.Data.SqlClient.SqlDataAdapter da = new System.Data.SqlClient.SqlDataAdapter(comd, con);
                 da.SelectCommand.Parameters.AddWithValue("@TableName", TableName);
-                da.Fill(tab);
+                try
+                {
+                    da.Fill(tab);
+                }
+                finally
+                {
+                    con.Close();
+                }
                 // Only the first row is read, so with a composite primary key just one of its
                 // columns becomes the key. A table without a primary key makes Rows[0] throw, and
                 // the empty catch leaves ret as "".
@@ -169,7 +176,8 @@ namespace Szpieg_2
             catch
             {
                 // A failed query returns an empty list, so the caller cannot tell an error from
-                // "no changes". This return skips con.Close.
+                // "no changes".
+                con.Close();
                 return new List<Czzd_sz2_Tabela_zmiany>();
 
             }
@@ -204,6 +212,7 @@ namespace Szpieg_2
             }
             catch
             {
+                con.Close();
                 return new List<Czzd_sz2_Tabela_zmiany>();
 
             }
@@ -243,6 +252,7 @@ namespace Szpieg_2
             }
             catch
             {
+                con.Close();
                 return new List<Czzd_sz2_Tabela_zmiany>();
 
             }
@@ -273,8 +283,14 @@ namespace Szpieg_2
 
                 System.Data.SqlClient.SqlCommand com = new System.Data.SqlClient.SqlCommand("delete from zzd_sz2_" + TableName + "_zmiany where sz2_" + TableName + "_UpdateDate<@d",con);
                 com.Parameters.AddWithValue("@d", d);
-                com.ExecuteNonQuery();
-                con.Close();
+                try
+                {
+                    com.ExecuteNonQuery();
+                }
+                finally
+                {
+                    con.Close();
+                }
 
             }
 

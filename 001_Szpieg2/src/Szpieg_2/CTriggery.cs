@@ -177,11 +177,13 @@ namespace Szpieg_2
                 str4 = "sz2_" + TableName + "_DokTyp,";
                 str3 = "@DokTyp,";
             }
-            // Logs a row only when the value changed; COALESCE to a single space treats NULL and '
-            // ' as equal. For an insert or delete one side is NULL, so any non-empty value counts
-            // as a change.
+            // Logs a row only for the actions this field tracks (@Type is set before the cursor loop)
+            // and only when the value changed; COALESCE to a single space treats NULL and ' ' as
+            // equal. For an insert or delete one side is NULL, so any non-empty value counts as a
+            // change.
+            string typy = (insert ? ",'I'" : "") + (update ? ",'U'" : "") + (delete ? ",'D'" : "");
             str = @"
-                        IF EXISTS (SELECT *FROM INSERTED I FULL OUTER JOIN DELETED D ON I." + FKey + " = D." + FKey + @"  WHERE (I." + FKey + "=@ID OR D." + FKey + "=@ID) AND COALESCE(I." + FNazwa + ",' ')<>COALESCE(D." + FNazwa + ",' '))\r\n                        begin\r\n                        ";
+                        IF @Type IN (" + typy.Substring(1) + @") AND EXISTS (SELECT *FROM INSERTED I FULL OUTER JOIN DELETED D ON I." + FKey + " = D." + FKey + @"  WHERE (I." + FKey + "=@ID OR D." + FKey + "=@ID) AND COALESCE(I." + FNazwa + ",' ')<>COALESCE(D." + FNazwa + ",' '))\r\n                        begin\r\n                        ";
            
            
             // The lookup subqueries must return at most one row, otherwise the assignment fails
@@ -282,8 +284,14 @@ namespace Szpieg_2
             SqlConnection conx = new SqlConnection(conxStr);
             SqlCommand cmd = new SqlCommand(SzablonSQL, conx);
             conx.Open();
-            cmd.ExecuteNonQuery();
-            conx.Close();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conx.Close();
+            }
         }
 
         /// <summary>
@@ -323,7 +331,8 @@ namespace Szpieg_2
             if (Tabela.TableName == "dok_Pozycja")
             {
                 DeclareZm = ",@Dok_Nr VARCHAR(20),@ParentID INT,@SymbolTW VARCHAR(50)";
-                DeclareInit = @"IF((SELECT ISNULL(ISNULL(I.ob_DokHanId,D.ob_DokHanId),ISNULL(I.ob_DokMagId,D.ob_DokMagId)) FROM INSERTED I FULL OUTER JOIN DELETED D ON I.ob_Id = D.ob_Id where (I.ob_Id=@ID or D.ob_Id=@ID)) IS NOT NULL)
+                DeclareInit = @"SELECT @Dok_Nr=NULL,@ParentID=NULL,@SymbolTW=NULL
+                                 IF((SELECT ISNULL(ISNULL(I.ob_DokHanId,D.ob_DokHanId),ISNULL(I.ob_DokMagId,D.ob_DokMagId)) FROM INSERTED I FULL OUTER JOIN DELETED D ON I.ob_Id = D.ob_Id where (I.ob_Id=@ID or D.ob_Id=@ID)) IS NOT NULL)
                                  SELECT @Dok_Nr=(select dok_NrPelny FROM dok__Dokument where dok_Id=(SELECT ISNULL(ISNULL(I.ob_DokHanId,D.ob_DokHanId),ISNULL(I.ob_DokMagId,D.ob_DokMagId))FROM INSERTED I FULL OUTER JOIN DELETED D ON I.ob_Id = D.ob_Id where (I.ob_Id=@ID or D.ob_Id=@ID))),
                                         @ParentID=(select dok_Id FROM dok__Dokument where dok_Id=(SELECT ISNULL(ISNULL(I.ob_DokHanId,D.ob_DokHanId),ISNULL(I.ob_DokMagId,D.ob_DokMagId))FROM INSERTED I FULL OUTER JOIN DELETED D ON I.ob_Id = D.ob_Id where (I.ob_Id=@ID or D.ob_Id=@ID))),
                                         @SymbolTW=(select tw_Symbol FROM tw__Towar where tw_Id=(SELECT ISNULL(I.ob_TowId,D.ob_TowId) FROM INSERTED I FULL OUTER JOIN DELETED D ON I.ob_Id = D.ob_Id where (I.ob_Id=@ID or D.ob_Id=@ID)))";
@@ -331,14 +340,16 @@ namespace Szpieg_2
             if (Tabela.TableName == "adr__Ewid")
             {
                 DeclareZm = ",@SymbolKH VARCHAR(50),@ParentID INT";
-                DeclareInit = @"IF((SELECT ISNULL(I.adr_IdObiektu,D.adr_IdObiektu)  FROM INSERTED I FULL OUTER JOIN DELETED D ON I.adr_Id = D.adr_Id where (I.adr_Id=@ID or D.adr_Id=@ID)) IS NOT NULL)
+                DeclareInit = @"SELECT @SymbolKH=NULL,@ParentID=NULL
+                                 IF((SELECT ISNULL(I.adr_IdObiektu,D.adr_IdObiektu)  FROM INSERTED I FULL OUTER JOIN DELETED D ON I.adr_Id = D.adr_Id where (I.adr_Id=@ID or D.adr_Id=@ID)) IS NOT NULL)
                                  SELECT @SymbolKH=(select kh_Symbol FROM kh__Kontrahent where kh_Id=(SELECT ISNULL(I.adr_IdObiektu,D.adr_IdObiektu)FROM INSERTED I FULL OUTER JOIN DELETED D ON I.adr_Id = D.adr_Id where (I.adr_Id=@ID or D.adr_Id=@ID))),
                                         @ParentID=(select kh_Id FROM kh__Kontrahent where kh_Id=(SELECT ISNULL(I.adr_IdObiektu,D.adr_IdObiektu)FROM INSERTED I FULL OUTER JOIN DELETED D ON I.adr_Id = D.adr_Id where (I.adr_Id=@ID or D.adr_Id=@ID)))";
             }
             if (Tabela.TableName == "rb__RachBankowy")
             {
                 DeclareZm = ",@SymbolKH VARCHAR(50),@ParentID INT,@DokTyp INT";
-                DeclareInit =  @"IF((SELECT ISNULL(I.rb_IdObiektu,D.rb_IdObiektu)  FROM INSERTED I FULL OUTER JOIN DELETED D ON I.rb_Id = D.rb_Id where (I.rb_Id=@ID or D.rb_Id=@ID)) IS NOT NULL)
+                DeclareInit =  @"SELECT @SymbolKH=NULL,@ParentID=NULL,@DokTyp=NULL
+                                 IF((SELECT ISNULL(I.rb_IdObiektu,D.rb_IdObiektu)  FROM INSERTED I FULL OUTER JOIN DELETED D ON I.rb_Id = D.rb_Id where (I.rb_Id=@ID or D.rb_Id=@ID)) IS NOT NULL)
                                  SELECT @SymbolKH=(select kh_Symbol FROM kh__Kontrahent where kh_Id=(SELECT ISNULL(I.rb_IdObiektu,D.rb_IdObiektu)FROM INSERTED I FULL OUTER JOIN DELETED D ON I.rb_Id = D.rb_Id where (I.rb_Id=@ID or D.rb_Id=@ID))),
                                         @ParentID=(select kh_Id FROM kh__Kontrahent where kh_Id=(SELECT ISNULL(I.rb_IdObiektu,D.rb_IdObiektu)FROM INSERTED I FULL OUTER JOIN DELETED D ON I.rb_Id = D.rb_Id where (I.rb_Id=@ID or D.rb_Id=@ID))),
                                         @DokTyp =(SELECT ISNULL(I.rb_TypObiektu,D.rb_TypObiektu)FROM INSERTED I FULL OUTER JOIN DELETED D ON I.rb_Id = D.rb_Id where (I.rb_Id=@ID or D.rb_Id=@ID))";
@@ -419,8 +430,14 @@ namespace Szpieg_2
                 SqlConnection conx = new SqlConnection(conxStr);
                 SqlCommand cmd = new SqlCommand(SzablonSQL, conx);
                 conx.Open();
-                cmd.ExecuteNonQuery();
-                conx.Close();
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    conx.Close();
+                }
             }
         }
         #endregion

@@ -61,8 +61,14 @@ namespace Szpieg_2
             // The table and column names are built from NazwaTabeli, so it must match the name
             // used when the change table was created.
             SqlDataAdapter da = new SqlDataAdapter("select  * from zzd_sz2_" + NazwaTabeli + "_zmiany where sz2_" + NazwaTabeli + "_Id=" + ID, conx);
-            da.Fill(dt);
-            conx.Close();
+            try
+            {
+                da.Fill(dt);
+            }
+            finally
+            {
+                conx.Close();
+            }
             if (dt.Rows.Count > 0)
             {
                 // Takes the first character of the text, so an empty or NULL Typ throws here.
@@ -101,14 +107,18 @@ namespace Szpieg_2
         /// <param name="ID">Id do usunięcia</param>
         public void Delete(int ID)
         {
-            // The ID argument is ignored; the row deleted is always the one this object was loaded
-            // with.
             if (sz2_Tabela_Id == -1) return;
             SqlConnection conx = new SqlConnection(conxStr);
             conx.Open();
-            SqlCommand cmd = new SqlCommand("delete from zzd_sz2_" + NazwaTabeli + "_zmiany where sz2_" + NazwaTabeli + "_Id="+this.sz2_Tabela_Id, conx);
-            cmd.ExecuteNonQuery();
-            conx.Close();
+            SqlCommand cmd = new SqlCommand("delete from zzd_sz2_" + NazwaTabeli + "_zmiany where sz2_" + NazwaTabeli + "_Id="+ID, conx);
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conx.Close();
+            }
         }
 
 
@@ -122,8 +132,14 @@ namespace Szpieg_2
             SqlConnection conx = new SqlConnection(conxStr);
             SqlCommand cmd = new SqlCommand(SzablonSQL, conx);
             conx.Open();
-            cmd.ExecuteNonQuery();
-            conx.Close();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conx.Close();
+            }
         }
 
         /// <summary>
@@ -136,8 +152,14 @@ namespace Szpieg_2
             conx.Open();
             // Sent is a nullable bit, so rows never marked here hold NULL rather than 0.
             SqlCommand cmd = new SqlCommand("update zzd_sz2_" + NazwaTabeli + "_zmiany SET sz2_" + NazwaTabeli + "_Sent=1  where sz2_" + NazwaTabeli + "_Id=" + this.sz2_Tabela_Id, conx);
-            cmd.ExecuteNonQuery();
-            conx.Close();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conx.Close();
+            }
         }
 
         

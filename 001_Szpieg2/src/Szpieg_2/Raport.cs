@@ -70,14 +70,14 @@ namespace Szpieg_2
             {
                 DateTime d1 = F.OD;
                 DateTime d2 = F.DO;
-                Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + "<'" + F.DO.AddDays(1).ToShortDateString() + "'";
+                Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + "<'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                 if (F.Pracownik != "")
                     Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UserName" + " LIKE @Pracownik ";
                 if (F.TransType != "")
                     Where = Where + "AND " + "sz2_" + Tabela.TableName + "_Typ" + " IN (" + F.TransType + ")";
-                if (Tabela.TableName == "dok__Dokumnet")
+                if (Tabela.TableName == "dok__Dokument")
                     if (F.Kontrahent > 0)
-                        Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_PK" + " IN (SELECT " + TabelaDok.KeyColumn + " FROM " + TabelaDok.TableName + " WHERE dok_PlatnikId=" + F.Kontrahent + " OR dok_OdbiorcaId=" + F.Kontrahent + ")";
+                        Where = Where + "AND " + "sz2_" + Tabela.TableName + "_PK" + " IN (SELECT " + Tabela.KeyColumn + " FROM " + Tabela.TableName + " WHERE dok_PlatnikId=" + F.Kontrahent + " OR dok_OdbiorcaId=" + F.Kontrahent + ")";
 
                 s = true;
             }
@@ -95,8 +95,14 @@ namespace Szpieg_2
             SqlDataAdapter Sda = new SqlDataAdapter(Slct, sqlConnection);
             if (F != null)
                 Sda.SelectCommand.Parameters.AddWithValue("@Pracownik", F.Pracownik ?? "");
-            Sda.Fill(dt);
-            sqlConnection.Close();
+            try
+            {
+                Sda.Fill(dt);
+            }
+            finally
+            {
+                sqlConnection.Close();
+            }
 
             if (dt.Rows.Count == 0)
                 return "";
@@ -216,7 +222,7 @@ namespace Szpieg_2
             {
                 DateTime d1 = F.OD;
                 DateTime d2 = F.DO;
-                Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToShortDateString() + "'";
+                Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                 if (F.Pracownik != "")
                     Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik ";
                 if (F.TransType != "")
@@ -235,7 +241,7 @@ namespace Szpieg_2
 
             string Slct;
             if (F == null)
-                Slct = "SELECT distinct " + "sz2_" + TabelaDok.TableName + "_PK" + " FROM " + "zzd_" + "sz2_" + TabelaDok.TableName + "_zmiany" + " where " + SelectCon + " sz2_" + TabelaDok.TableName + "_Sent" + " IS NULL OR " + "sz2_" + TabelaDok.TableName + "_Sent" + "=0";
+                Slct = "SELECT distinct " + "sz2_" + TabelaDok.TableName + "_PK" + " FROM " + "zzd_" + "sz2_" + TabelaDok.TableName + "_zmiany" + " where " + SelectCon + " (sz2_" + TabelaDok.TableName + "_Sent" + " IS NULL OR " + "sz2_" + TabelaDok.TableName + "_Sent" + "=0)";
             else
                 Slct = "SELECT distinct " + "sz2_" + TabelaDok.TableName + "_PK" + " FROM " + "zzd_" + "sz2_" + TabelaDok.TableName + "_zmiany" + " where " + SelectCon + " sz2_" + TabelaDok.TableName + "_PK" + ">0 " + Where;
 
@@ -246,8 +252,14 @@ namespace Szpieg_2
             SqlDataAdapter Sda = new SqlDataAdapter(Slct, sqlConnection);
             if (F != null)
                 Sda.SelectCommand.Parameters.AddWithValue("@Pracownik", F.Pracownik ?? "");
-            Sda.Fill(dt);
-            sqlConnection.Close();
+            try
+            {
+                Sda.Fill(dt);
+            }
+            finally
+            {
+                sqlConnection.Close();
+            }
 
             if (dt.Rows.Count == 0)
                 return "";
@@ -456,7 +468,7 @@ namespace Szpieg_2
             {
                 DateTime d1 = F.OD;
                 DateTime d2 = F.DO;
-                Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToShortDateString() + "'";
+                Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                 if (F.Pracownik != "")
                     Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik ";
                 if (F.TransType != "")
@@ -472,7 +484,7 @@ namespace Szpieg_2
 
             string Slct;
             if (F == null)
-                Slct = "SELECT distinct " + "sz2_" + TabelaDok.TableName + "_PK" + " FROM " + "zzd_" + "sz2_" + TabelaDok.TableName + "_zmiany" + " where " + SelectCon + " sz2_" + TabelaDok.TableName + "_Sent" + " IS NULL OR " + "sz2_" + TabelaDok.TableName + "_Sent" + "=0";
+                Slct = "SELECT distinct " + "sz2_" + TabelaDok.TableName + "_PK" + " FROM " + "zzd_" + "sz2_" + TabelaDok.TableName + "_zmiany" + " where " + SelectCon + " (sz2_" + TabelaDok.TableName + "_Sent" + " IS NULL OR " + "sz2_" + TabelaDok.TableName + "_Sent" + "=0)";
             else
                 Slct = "SELECT distinct " + "sz2_" + TabelaDok.TableName + "_PK" + " FROM " + "zzd_" + "sz2_" + TabelaDok.TableName + "_zmiany" + " where " + SelectCon + " sz2_" + TabelaDok.TableName + "_PK" + ">0 " + Where;
 
@@ -483,7 +495,7 @@ namespace Szpieg_2
                 {
                     DateTime d1 = F.OD;
                     DateTime d2 = F.DO;
-                    Where += " AND " + "sz2_" + ct.TableName + "_UpdateDate" + " >= '" + F.OD.ToShortDateString() + "' AND " + "sz2_" + ct.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToShortDateString() + "'";
+                    Where += " AND " + "sz2_" + ct.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + ct.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                     if (F.Pracownik != "")
                         Where += " AND " + "sz2_" + ct.TableName + "_UserName" + " LIKE @Pracownik ";
                     if (F.TransType != "")
@@ -492,9 +504,9 @@ namespace Szpieg_2
                 if(ct.TableName == "rb__RachBankowy")
                     Where += "AND " + "sz2_" + ct.TableName + "_DokTyp" + " = 1";
                 if (F == null)
-                    Slct += " union " + "SELECT distinct " + "sz2_" + ct.TableName + "_ParentID" + " FROM " + "zzd_" + "sz2_" + ct.TableName + "_zmiany" + " where " + SelectCon + " sz2_" + ct.TableName + "_Sent" + " IS NULL OR " + "sz2_" + ct.TableName + "_Sent" + "=0 " + Where;
+                    Slct += " union " + "SELECT distinct " + "sz2_" + ct.TableName + "_ParentID" + " FROM " + "zzd_" + "sz2_" + ct.TableName + "_zmiany" + " where (sz2_" + ct.TableName + "_Sent" + " IS NULL OR " + "sz2_" + ct.TableName + "_Sent" + "=0) " + Where;
                 else
-                    Slct += " union " + "SELECT distinct " + "sz2_" + ct.TableName + "_ParentID"  + " FROM " + "zzd_" + "sz2_" + ct.TableName + "_zmiany" + " where " + SelectCon + " sz2_" + ct.TableName + "_ParentID" + " > 0 " + Where;
+                    Slct += " union " + "SELECT distinct " + "sz2_" + ct.TableName + "_ParentID"  + " FROM " + "zzd_" + "sz2_" + ct.TableName + "_zmiany" + " where sz2_" + ct.TableName + "_ParentID" + " > 0 " + Where;
 
             }
             SqlConnection sqlConnection = new SqlConnection(Cstr);
@@ -504,8 +516,14 @@ namespace Szpieg_2
             SqlDataAdapter Sda = new SqlDataAdapter(Slct, sqlConnection);
             if (F != null)
                 Sda.SelectCommand.Parameters.AddWithValue("@Pracownik", F.Pracownik ?? "");
-            Sda.Fill(dt);
-            sqlConnection.Close();
+            try
+            {
+                Sda.Fill(dt);
+            }
+            finally
+            {
+                sqlConnection.Close();
+            }
 
 
             if (dt.Rows.Count == 0)
@@ -826,12 +844,14 @@ namespace Szpieg_2
             try
             {
                 XmlSerializer s = new XmlSerializer(typeof(Configuration));
-                StreamReader r = File.OpenText(file);
-                XmlReader x = XmlReader.Create(r, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                using (StreamReader r = File.OpenText(file))
+                {
+                    XmlReader x = XmlReader.Create(r, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
 
-                Configuration c = (Configuration)s.Deserialize(x);
-                r.Close();
-                return (c);
+                    Configuration c = (Configuration)s.Deserialize(x);
+                    r.Close();
+                    return (c);
+                }
             }
             catch
             {
