@@ -201,6 +201,11 @@ namespace SzpiegService
             {
                 eventLog1.WriteEntry("Wystąpił błąd: " + ex.Message + "\n" + ex.InnerException, EventLogEntryType.Error);
             }
+            finally
+            {
+                mail.Dispose();
+                SmtpServer.Dispose();
+            }
         }
 
 
