@@ -849,7 +849,6 @@ namespace Szpieg_2
                     XmlReader x = XmlReader.Create(r, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
 
                     Configuration c = (Configuration)s.Deserialize(x);
-                    r.Close();
                     return (c);
                 }
             }
