@@ -222,8 +222,7 @@ namespace SzpiegService
                 eventLog1.WriteEntry("Pobieranie konfiguracji");
                 Utility.ModifyRegistry.ModifyRegistry key = new Utility.ModifyRegistry.ModifyRegistry();
                 key.SubKey = @"SOFTWARE\JALNOREL\SZPIEG2";
-                string regCONF = "";
-                regCONF = key.Read("CONFIG");
+                string regCONF = key.Read("CONFIG");
                 CONFIG = Configuration.Deserialize(regCONF);
                 if (CONFIG.ConxStrs == null)
                 {
@@ -275,11 +274,10 @@ namespace SzpiegService
                         eventLog1.WriteEntry("Nieprawidłowa licencja", EventLogEntryType.Error);
                         continue;
                     }
-                    string out_html = "";
                     GetChanges(CS);
                     // Only the document tables get POZ as a sub-table; KP and KW get none, and KH
                     // gets ADR and RACH.
-                    out_html = new HTMLReport(FS, CONFIG.Styl, POZ).GetReport(CS, null);
+                    string out_html = new HTMLReport(FS, CONFIG.Styl, POZ).GetReport(CS, null);
                     // An empty report means no changes, so nothing is saved or mailed for that
                     // table.
                     if (out_html != "")

@@ -22,9 +22,7 @@ namespace Szpieg_2
         public static CTable Deserialize(string XML)
         {
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(CTable));
-            System.IO.StringWriter stringWriter = new System.IO.StringWriter();
             CTable ret;
-            System.Collections.Specialized.StringCollection jobTitlesStringCollection = new System.Collections.Specialized.StringCollection();
             using (System.IO.TextReader reader = new System.IO.StringReader(XML))
             {
                 ret = (CTable)serializer.Deserialize(reader);
@@ -388,9 +386,7 @@ namespace Szpieg_2
         public static CDokTable Deserialize(string XML)
         {
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(CDokTable));
-            System.IO.StringWriter stringWriter = new System.IO.StringWriter();
             CDokTable ret;
-            System.Collections.Specialized.StringCollection jobTitlesStringCollection = new System.Collections.Specialized.StringCollection();
             using (System.IO.TextReader reader = new System.IO.StringReader(XML))
             {
                 ret = (CDokTable)serializer.Deserialize(reader);

@@ -68,8 +68,6 @@ namespace Szpieg_2
             string Where = "";
             if (F != null)
             {
-                DateTime d1 = F.OD;
-                DateTime d2 = F.DO;
                 Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + Tabela.TableName + "_UpdateDate" + "<'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                 if (F.Pracownik != "")
                     Where = Where + "AND " + "sz2_" + Tabela.TableName + "_UserName" + " LIKE @Pracownik ";
@@ -220,8 +218,6 @@ namespace Szpieg_2
             string Where = "";
             if (F != null)
             {
-                DateTime d1 = F.OD;
-                DateTime d2 = F.DO;
                 Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                 if (F.Pracownik != "")
                     Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik ";
@@ -466,8 +462,6 @@ namespace Szpieg_2
             string Where = "";
             if (F != null)
             {
-                DateTime d1 = F.OD;
-                DateTime d2 = F.DO;
                 Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + TabelaDok.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                 if (F.Pracownik != "")
                     Where = Where + "AND " + "sz2_" + TabelaDok.TableName + "_UserName" + " LIKE @Pracownik ";
@@ -493,8 +487,6 @@ namespace Szpieg_2
                 Where = "";
                 if (F != null)
                 {
-                    DateTime d1 = F.OD;
-                    DateTime d2 = F.DO;
                     Where += " AND " + "sz2_" + ct.TableName + "_UpdateDate" + " >= '" + F.OD.ToString("yyyyMMdd") + "' AND " + "sz2_" + ct.TableName + "_UpdateDate" + " <'" + F.DO.AddDays(1).ToString("yyyyMMdd") + "'";
                     if (F.Pracownik != "")
                         Where += " AND " + "sz2_" + ct.TableName + "_UserName" + " LIKE @Pracownik ";
@@ -743,8 +735,7 @@ namespace Szpieg_2
         {
             if (File == "")
                 return "";
-            string Report = "";
-            Report = System.IO.File.ReadAllText(File);
+            string Report = System.IO.File.ReadAllText(File);
             Report = CryptorEngine.Decrypt(Report, true);
             return Report;
         }
