@@ -140,42 +140,42 @@ namespace Szpieg_2
             // A field with all three actions turned off adds nothing to the trigger.
             if (!insert && !update && !delete) return "";
             string str = "";
-            string str1 = "";
-            string str2 = "";
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
-            string str6 = "";
+            string kolumnyNazw = "";
+            string zmienneNazw = "";
+            string zmiennaDokTyp = "";
+            string kolumnaDokTyp = "";
+            string zmiennaParentID = "";
+            string kolumnaParentID = "";
 
-            // str1 and str2 are matching column and variable lists; their entries must stay in the
-            // same order so each value lands in its column.
+            // kolumnyNazw and zmienneNazw are matching column and variable lists; their entries must
+            // stay in the same order so each value lands in its column.
             if (this.TableName == "dok_Pozycja")
             {
-                str1 = "sz2_dok_Pozycja_Parent,sz2_dok_Pozycja_NazwaObiektu,";
-                str2 = "@Dok_Nr,@SymbolTW,";
-                str5 = "@ParentID,";
-                str6 = "sz2_dok_Pozycja_ParentID,";
+                kolumnyNazw = "sz2_dok_Pozycja_Parent,sz2_dok_Pozycja_NazwaObiektu,";
+                zmienneNazw = "@Dok_Nr,@SymbolTW,";
+                zmiennaParentID = "@ParentID,";
+                kolumnaParentID = "sz2_dok_Pozycja_ParentID,";
             }
             // rb__RachBankowy also gets DokTyp, so the change table must have been created with
             // that column.
             if (TableName == "adr__Ewid" || this.TableName == "rb__RachBankowy")
             {
-                str1 = "sz2_" + TableName + "_Parent,";
-                str2 = "@SymbolKH,";
-                str5 = "@ParentID,";
-                str6 = "sz2_" + TableName + "_ParentID,";
+                kolumnyNazw = "sz2_" + TableName + "_Parent,";
+                zmienneNazw = "@SymbolKH,";
+                zmiennaParentID = "@ParentID,";
+                kolumnaParentID = "sz2_" + TableName + "_ParentID,";
                 if (TableName == "rb__RachBankowy")
                 {
-                    str4 = "sz2_" + TableName + "_DokTyp,";
-                    str3 = "@DokTyp,";
+                    kolumnaDokTyp = "sz2_" + TableName + "_DokTyp,";
+                    zmiennaDokTyp = "@DokTyp,";
                 }
             }
             if (TableName == "dok__Dokument" || TableName == "nz__Finanse")
             {
-                str1 = "sz2_" + TableName + "_NazwaObiektu,";
-                str2 = "@DokNR,";
-                str4 = "sz2_" + TableName + "_DokTyp,";
-                str3 = "@DokTyp,";
+                kolumnyNazw = "sz2_" + TableName + "_NazwaObiektu,";
+                zmienneNazw = "@DokNR,";
+                kolumnaDokTyp = "sz2_" + TableName + "_DokTyp,";
+                zmiennaDokTyp = "@DokTyp,";
             }
             // Logs a row only for the actions this field tracks (@Type is set before the cursor loop)
             // and only when the value changed; COALESCE to a single space treats NULL and ' ' as
@@ -209,14 +209,14 @@ namespace Szpieg_2
             
             // @Dok_Nr, @SymbolTW, @SymbolKH, @DokNR, @DokTyp and @ParentID are declared only by
             // the matching DeclareZm in CTrigger.Create.
-            str+=" insert into zzd_sz2_" + TableName + "_zmiany (\r\n                       sz2_" + TableName + "_TransId,\r\n			           sz2_" + TableName + "_Typ,\r\n                       sz2_" + TableName + "_PK, \r\n                       sz2_" + TableName + "_NazwaKolumny, \r\n                       sz2_" + TableName + "_OldVal, \r\n                       sz2_" + TableName + "_NewVal, \r\n                       sz2_" + TableName + "_UpdateDate," + str1 + str4 + str6 + "\r\n                       sz2_" + TableName + "_UserName ,\r\n                       sz2_" + TableName + "_PCName) \r\n" +
+            str+=" insert into zzd_sz2_" + TableName + "_zmiany (\r\n                       sz2_" + TableName + "_TransId,\r\n			           sz2_" + TableName + "_Typ,\r\n                       sz2_" + TableName + "_PK, \r\n                       sz2_" + TableName + "_NazwaKolumny, \r\n                       sz2_" + TableName + "_OldVal, \r\n                       sz2_" + TableName + "_NewVal, \r\n                       sz2_" + TableName + "_UpdateDate," + kolumnyNazw + kolumnaDokTyp + kolumnaParentID + "\r\n                       sz2_" + TableName + "_UserName ,\r\n                       sz2_" + TableName + "_PCName) \r\n" +
                     "                       VALUES(@TransID,\r\n" +
                     "                       @Type,\r\n" +
                     "                       @ID,\r\n" +
                     "                       '" + FNazwa + "',\r\n" +
                     "                       @OldVal,\r\n" +
                     "                       @NewVal,\r\n" +
-                    "                       @UpdateDate,\r\n" + str2 + str3 + str5 + "\r\n" +
+                    "                       @UpdateDate,\r\n" + zmienneNazw + zmiennaDokTyp + zmiennaParentID + "\r\n" +
                     "                       @UserName,\r\n" +
                     "                       @PCName)";
            
